@@ -41,6 +41,11 @@ namespace FacturacionElectronica_Facturante
         private int TimeOutPing { get; set; }
 
         /// <summary>
+        /// Dirección que se pinguea para chequear la conexión. Si no está parametrizada se usan 8.8.8.8 y 1.1.1.1
+        /// </summary>
+        private string ReferenciaPing { get; set; }
+
+        /// <summary>
         /// Tiempo tope de espera en la facturación
         /// </summary>
         private int TimeOutFacturacion { get; set; }
@@ -132,6 +137,7 @@ namespace FacturacionElectronica_Facturante
                 TimeOutPing = Convert.ToInt32(parametros[ParametrosCodes.FE_TIMEOUT_PING]);
                 if (!(TimeOutPing > 0))
                     throw new BusinessException("El parámetro TimeOutPing debe ser mayor a 0", ExceptionType.Business);
+                ReferenciaPing = parametros.ContainsKey(ParametrosCodes.FE_REFERENCIA_PING) ? (string)parametros[ParametrosCodes.FE_REFERENCIA_PING] : null;
                 TimeOutFacturacion = Convert.ToInt32(parametros[ParametrosCodes.FE_TIMEOUT_FACTURACION]);
                 if (!(TimeOutFacturacion > 0))
                     throw new BusinessException("El parámetro TimeOutFacturacion debe ser mayor a 0", ExceptionType.Business);
@@ -429,8 +435,8 @@ namespace FacturacionElectronica_Facturante
                 return new ResponseToken { token = "", message = "Continua en contingencia" };
             }
 
-            string primeraReferencia = "8.8.8.8";
-            string segundaReferencia = "1.1.1.1";
+            string primeraReferencia = ReferenciaPing ?? "8.8.8.8";
+            string segundaReferencia = ReferenciaPing ?? "1.1.1.1";
 
             if (!PingHost(primeraReferencia, TimeOutPing))
             {
