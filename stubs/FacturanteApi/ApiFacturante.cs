@@ -70,8 +70,7 @@ namespace FacturanteApiStub
                 else if (!tokens.Contains((pedido.Headers["Authorization"] ?? "").Replace("Bearer ", "")))
                     resultado = (401, Errores(401, "Token inválido"));
                 else if (pedido.HttpMethod == "GET")
-                    resultado = (200, Respuesta("documents", new JsonArray(documentos.Where(d => (string)d["identifications"]["externalId"] == pedido.QueryString["externalSoftwareId"])
-                                                                                     .Select(d => d.DeepClone()).ToArray())));
+                    resultado = (200, Respuesta("documents", new JsonArray(DocumentosDe(pedido.QueryString["externalSoftwareId"]).Select(d => d.DeepClone()).ToArray())));
                 else
                     resultado = Firmar(JsonNode.Parse(cuerpo).AsArray());
             }
@@ -96,7 +95,7 @@ namespace FacturanteApiStub
             foreach (var pedido in pedidos)
             {
                 string codigo = (string)pedido["header"]["identification"][0]["Code"];
-                if (documentos.Any(d => (string)d["identifications"]["externalId"] == codigo && (string)d["state"]["state"] == "AUTHORIZED"))
+                if (DocumentosDe(codigo).Any(d => (string)d["state"]["state"] == "AUTHORIZED"))
                     return (400, Errores(400, $"Ya existe en Facturante un Comprobante emitido para la empresa {cuenta.Cuit} con el identificador {codigo}"));
             }
             var respuesta = Respuesta("documents", new JsonArray(pedidos.Select(p => Procesar(p).DeepClone()).ToArray()));
@@ -178,6 +177,8 @@ namespace FacturanteApiStub
             }
             return importe;
         }
+
+        private IEnumerable<JsonObject> DocumentosDe(string codigo) => documentos.Where(d => (string)d["identifications"]["externalId"] == codigo);
 
         private long UltimoNumero((int, int, int) clave) => ultimosNumeros.TryGetValue(clave, out long numero) ? numero : 0;
 
