@@ -1932,6 +1932,8 @@ namespace FacturacionElectronica_Facturante
                     return "94";
                 case 5: //DNI-ARG
                     return "96";
+                case 7: //CUIL
+                    return "86";
                 case -1: //Debería ser la de >100K
                     return "99";
                 default:

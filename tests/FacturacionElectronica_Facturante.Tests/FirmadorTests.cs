@@ -120,11 +120,12 @@ public class FirmadorTests : IClassFixture<Entorno>
         entorno.FirmarEnLinea();
         long ultimo = UltimoNumeroCAEA();
         var factura = entorno.NuevaFactura();
+        (factura.Cliente, factura.ClienteTipoDocIdentidad, factura.ClienteNroDocumento) = ("Juan Pérez", "CUIL", "20-12345678-9");
 
         var retorno = entorno.Firmar(entorno.FirmadorSinRed(), factura);
 
         Assert.Equal((5106, EstadoCFE.Pendiente, "00005", (ultimo + 1).ToString()), (retorno.TipoCFE, retorno.Estado, retorno.Serie, retorno.Numero));
-        Assert.Equal(("A", 5L), ((string)Entorno.Qr(retorno.URL_QR)["tipoCodAut"], (long)Entorno.Qr(retorno.URL_QR)["ptoVta"]));
+        Assert.Equal(("A", 5L, "86"), ((string)Entorno.Qr(retorno.URL_QR)["tipoCodAut"], (long)Entorno.Qr(retorno.URL_QR)["ptoVta"], (string)Entorno.Qr(retorno.URL_QR)["tipoDocRec"]));
         Assert.Equal(ultimo + 1, UltimoNumeroCAEA());
         Assert.Equal((int)EstadoCFE.Pendiente, Pendiente(factura.ID));
         Assert.StartsWith("E1 - Error al obtener el Token", (string)Pendiente(factura.ID, "Mensaje"));
