@@ -125,7 +125,8 @@ public class FirmadorTests : IClassFixture<Entorno>
         var retorno = entorno.Firmar(entorno.FirmadorSinRed(), factura);
 
         Assert.Equal((5106, EstadoCFE.Pendiente, "00005", (ultimo + 1).ToString()), (retorno.TipoCFE, retorno.Estado, retorno.Serie, retorno.Numero));
-        Assert.Equal(("A", 5L, "86"), ((string)Entorno.Qr(retorno.URL_QR)["tipoCodAut"], (long)Entorno.Qr(retorno.URL_QR)["ptoVta"], (string)Entorno.Qr(retorno.URL_QR)["tipoDocRec"]));
+        var qr = Entorno.Qr(retorno.URL_QR);
+        Assert.Equal(("A", 5L, "86"), ((string)qr["tipoCodAut"], (long)qr["ptoVta"], (string)qr["tipoDocRec"]));
         Assert.Equal(ultimo + 1, UltimoNumeroCAEA());
         Assert.Equal((int)EstadoCFE.Pendiente, Pendiente(factura.ID));
         Assert.StartsWith("E1 - Error al obtener el Token", (string)Pendiente(factura.ID, "Mensaje"));
