@@ -1,4 +1,4 @@
-// Tests del plug-in, uno por trabajo de ../shared/JOBS.md y luego las reglas y los errores de los que dependen.
+// Tests del plug-in: lo que hace para el POS y luego las reglas y los errores de los que depende.
 // El plug-in guarda el token y la entrada en contingencia en campos estáticos: todos los tests van en esta clase (se
 // corren de a uno) y ninguno depende del orden; el que entra en contingencia también sale.
 using System;
